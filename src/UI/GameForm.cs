@@ -164,7 +164,7 @@ namespace CaldeVio.UI
             const bool showFooter = true;
             // The scrolling area starts below the title bar, header and toolbar and stops above
             // the footer.
-            Viewport = new RectangleF(0, BarH + HeaderH + ToolbarH, LogicalWidth, LogicalHeight - BarH - HeaderH - ToolbarH - (showFooter ? FooterH : 0));
+            Viewport = new RectangleF(0, TitleH + HeaderH + ToolbarH, LogicalWidth, LogicalHeight - TitleH - HeaderH - ToolbarH - (showFooter ? FooterH : 0));
             BeginScroll(g);
             float y = Viewport.Y + 14;
 
@@ -203,7 +203,7 @@ namespace CaldeVio.UI
 
         private void PaintHeader(Graphics g)
         {
-            float y = BarH, w = LogicalWidth;
+            float y = TitleH, w = LogicalWidth;
             using (var b = new SolidBrush(Palette.HeaderBg))
                 g.FillRectangle(b, 0, y, w, HeaderH);
 
@@ -288,7 +288,7 @@ namespace CaldeVio.UI
 
         private void PaintToolbar(Graphics g)
         {
-            float y = BarH + HeaderH, w = LogicalWidth;
+            float y = TitleH + HeaderH, w = LogicalWidth;
             using (var b = new SolidBrush(Palette.WinBg)) g.FillRectangle(b, 0, y, w, ToolbarH);
             using (var pen = new Pen(Palette.Div))
             {

@@ -150,7 +150,7 @@ namespace CaldeVio.UI
         protected override void Render(Graphics g)
         {
             PaintTitleBar(g, loading ? null : games.Count + " jogos com conquistas na sua conta");
-            Viewport = new RectangleF(0, CaptionH + ToolbarH, LogicalWidth, LogicalHeight - CaptionH - ToolbarH);
+            Viewport = new RectangleF(0, TitleH + ToolbarH, LogicalWidth, LogicalHeight - TitleH - ToolbarH);
             BeginScroll(g);
             float y = Viewport.Y + 18;
             if (loading)
@@ -175,7 +175,7 @@ namespace CaldeVio.UI
         private void PaintToolbar(Graphics g)
         {
             float W = LogicalWidth;
-            float barY = CaptionH;
+            float barY = TitleH;
             using (var b = new SolidBrush(Palette.HeaderBg)) g.FillRectangle(b, 0, barY, W, ToolbarH);
             using (var pen = new Pen(Palette.Div)) g.DrawLine(pen, 0, barY + ToolbarH - 0.5f, W, barY + ToolbarH - 0.5f);
 
@@ -484,7 +484,7 @@ namespace CaldeVio.UI
         private void PaintBatch(Graphics g)
         {
             using (var shade = new SolidBrush(Color.FromArgb(190, 10, 11, 13)))
-                g.FillRectangle(shade, 0, CaptionH, LogicalWidth, LogicalHeight - CaptionH);
+                g.FillRectangle(shade, 0, TitleH, LogicalWidth, LogicalHeight - TitleH);
 
             var state = batch;
             // Issues are hidden while running, so the box only grows once the run ends. At most 5
@@ -492,7 +492,7 @@ namespace CaldeVio.UI
             var issues = state.Running ? new List<string[]>() : state.Issues;
             int rows = Math.Min(5, issues.Count);
             float W = 560, H = 300 + (rows > 0 ? 34 + rows * 22 + (issues.Count > rows ? 20 : 0) : 0);
-            var box = new RectangleF((LogicalWidth - W) / 2, CaptionH + (LogicalHeight - CaptionH - H) / 2, W, H);
+            var box = new RectangleF((LogicalWidth - W) / 2, TitleH + (LogicalHeight - TitleH - H) / 2, W, H);
 
             using (var sh = new SolidBrush(Color.FromArgb(120, 0, 0, 0))) g.FillRectangle(sh, box.X + 3, box.Y + 6, W, H);
             Draw.Card(g, box, 14, Palette.CardBg, Palette.ToastBorder);
