@@ -20,23 +20,12 @@ namespace SAM.API
 
         public void Initialize(long appId)
         {
-            if (disposed)
-            {
-                throw new ObjectDisposedException(nameof(Client));
-            }
-
             string install = Steam.GetInstallPath();
             if (install == null)
             {
                 throw new ClientInitializeException(ClientInitializeFailure.GetInstallPath,
                     "Steam install path not found (STEAM_PATH unset or missing)");
             }
-            if (appId < 0 || appId > uint.MaxValue)
-            {
-                throw new ClientInitializeException(ClientInitializeFailure.AppIdMismatch,
-                    "AppID out of range: " + appId);
-            }
-
             // A missing apps.txt stands for Steam running with no user logged in.
             string standin = Path.Combine(install, "standin");
             string appsPath = Path.Combine(standin, "apps.txt");
@@ -81,29 +70,13 @@ namespace SAM.API
                 targets = registered.ToArray();
             }
 
-            int next = 0;
-            try
+            foreach (object param in batch)
             {
-                while (next < batch.Count)
+                foreach (Callback target in targets)
                 {
-                    object param = batch[next++];
-                    foreach (Callback target in targets)
+                    if (target.ParamType == param.GetType())
                     {
-                        if (target.ParamType == param.GetType())
-                        {
-                            target.Run(param);
-                        }
-                    }
-                }
-            }
-            finally
-            {
-                // A handler threw: what was not yet delivered goes back to the front.
-                if (next < batch.Count)
-                {
-                    lock (gate)
-                    {
-                        queued.InsertRange(0, batch.GetRange(next, batch.Count - next));
+                        target.Run(param);
                     }
                 }
             }

@@ -105,7 +105,7 @@ namespace SAM.API.Wrappers
         public bool SetStatValue(string id, float value)
         {
             StatsFile.Stat s = FindStat(id);
-            if (s == null || !s.IsFloat || float.IsNaN(value) || float.IsInfinity(value))
+            if (s == null || !s.IsFloat)
             {
                 return false;
             }
