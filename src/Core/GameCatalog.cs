@@ -27,7 +27,7 @@ namespace CaldeVio.Core
             {
                 progress?.Report("Procurando jogos com conquistas…");
                 var list = new List<GameEntry>();
-                string dir = Path.Combine(Steam.GetInstallPath(), "appcache", "stats");
+                string dir = GameSession.SchemaFolder;
                 if (!Directory.Exists(dir)) return list;
                 foreach (string file in Directory.GetFiles(dir, "UserGameStatsSchema_*.bin"))
                 {

@@ -85,11 +85,19 @@ namespace CaldeVio.Core
         }
 
         /// <summary>
+        /// Where Steam keeps the games' UserGameStatsSchema_&lt;appid&gt;.bin files.
+        /// </summary>
+        internal static string SchemaFolder
+        {
+            get { return Path.Combine(Steam.GetInstallPath(), "appcache", "stats"); }
+        }
+
+        /// <summary>
         /// The schema's stat entries, or null when the game has no schema file.
         /// </summary>
         internal static List<KeyValue> SchemaStats(uint appId)
         {
-            string path = Path.Combine(Steam.GetInstallPath(), "appcache", "stats", "UserGameStatsSchema_" + appId + ".bin");
+            string path = Path.Combine(SchemaFolder, "UserGameStatsSchema_" + appId + ".bin");
             if (!File.Exists(path)) return null;
             return KeyValue.Load(path)[appId.ToString(CultureInfo.InvariantCulture)]["stats"].Children;
         }
