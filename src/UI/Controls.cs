@@ -26,7 +26,7 @@ namespace CaldeVio.UI
         [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, int w, int l);
         [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(IntPtr h, int attr, ref int val, int size);
 
-        private const int WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 0x02, WM_NCHITTEST = 0x84;
+        private const int WM_NCLBUTTONDOWN = 0xA1, HTCAPTION = 0x02, WM_NCHITTEST = 0x84, WM_GETMINMAXINFO = 0x24;
         private const int HTLEFT = 10, HTRIGHT = 11, HTTOP = 12, HTTOPLEFT = 13, HTTOPRIGHT = 14, HTBOTTOM = 15, HTBOTTOMLEFT = 16, HTBOTTOMRIGHT = 17;
         public const float TitleH = 42f;
 
@@ -569,14 +569,6 @@ namespace CaldeVio.UI
         protected override void OnResize(EventArgs e)
         {
             base.OnResize(e);
-            if (WindowState == FormWindowState.Maximized)
-            {
-                // al maximizar, no cubrir la barra de tareas
-                var wa = Screen.FromHandle(Handle).WorkingArea;
-                // MaximizedBounds is relative to the screen's own origin, so the working area is
-                // shifted by the screen's bounds.
-                MaximizedBounds = new Rectangle(wa.X - Screen.FromHandle(Handle).Bounds.X, wa.Y - Screen.FromHandle(Handle).Bounds.Y, wa.Width, wa.Height);
-            }
             Invalidate();
         }
         protected override CreateParams CreateParams
@@ -587,6 +579,16 @@ namespace CaldeVio.UI
         // Ventanas sin bordes: WinForms pierde el "sizing" nativo, lo devolvemos con WM_NCHITTEST
         protected override void WndProc(ref Message m)
         {
+            // Windows asks WM_GETMINMAXINFO before it maximizes, so the bounds come from the
+            // monitor the window is on at that moment.
+            if (m.Msg == WM_GETMINMAXINFO)
+            {
+                // al maximizar, no cubrir la barra de tareas
+                var wa = Screen.FromHandle(Handle).WorkingArea;
+                // MaximizedBounds is relative to the screen's own origin, so the working area is
+                // shifted by the screen's bounds.
+                MaximizedBounds = new Rectangle(wa.X - Screen.FromHandle(Handle).Bounds.X, wa.Y - Screen.FromHandle(Handle).Bounds.Y, wa.Width, wa.Height);
+            }
             // The base result is kept for the interior. Only a 6-logical-unit band along each edge
             // is overridden, corners are tested before sides, and this never happens while
             // maximized or minimized.
