@@ -36,6 +36,7 @@ namespace CaldeVio.UI
         private readonly TextBox appIdBox;
         private readonly Dictionary<uint, int> lastLaunch = new Dictionary<uint, int>();
         private int lastRefresh = Environment.TickCount;
+        private Task refreshing = Task.CompletedTask;
 
         private BatchState batch;
         private class BatchState
@@ -583,6 +584,7 @@ namespace CaldeVio.UI
             // and clicks only reach the popup buttons.
             batch = new BatchState { Running = true, Total = targets.Count, Sync = sync };
             Invalidate();
+            await refreshing;
             foreach (GameEntry gm in targets)
             {
                 // Cancellation is checked only between games. "Parar" lets the current game
@@ -744,9 +746,11 @@ namespace CaldeVio.UI
                 // Set before the task starts, so activations in the next 4 s don't queue another
                 // refresh.
                 lastRefresh = Environment.TickCount;
-                // The list is copied first so the loop doesn't enumerate games while the UI thread
-                // adds to it. ApplyView runs back on the UI thread.
-                Task.Run(() => { foreach (var gm in games.ToList()) catalog.RefreshProgress(gm); })
+                // The list is copied here, on the UI thread, so the loop doesn't enumerate games
+                // while the UI thread adds to it. ApplyView runs back on the UI thread, and a batch
+                // started meanwhile waits for this task.
+                var list = games.ToList();
+                refreshing = Task.Run(() => { foreach (var gm in list) catalog.RefreshProgress(gm); })
                     .ContinueWith(_ => ApplyView(), TaskScheduler.FromCurrentSynchronizationContext());
             }
         }
@@ -755,7 +759,7 @@ namespace CaldeVio.UI
         {
             base.OnKeyDown(e);
             if (e.Control && e.KeyCode == Keys.F) { FocusInput(search); e.SuppressKeyPress = true; }
-            else if (e.KeyCode == Keys.F5 && !loading) Reload();
+            else if (e.KeyCode == Keys.F5 && !loading && batch == null) Reload();
         }
 
         // ---------------- helpers ----------------
