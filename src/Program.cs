@@ -143,7 +143,7 @@ namespace CaldeVio
             travou = true;
 
             // A failed log write is swallowed so the handler itself never throws.
-            string log = System.IO.Path.Combine(CaldeVio.Core.Paths.AppData, "erros.log");
+            string log = Path.Combine(Paths.AppData, "erros.log");
             try
             {
                 // The "s" format gives sortable local time, yyyy-MM-ddTHH:mm:ss.
@@ -159,7 +159,7 @@ namespace CaldeVio
             {
                 // If the custom dialog fails, for example when the fault is in drawing, a plain
                 // MessageBox is the fallback.
-                enviar = Dialog.Ask(null, "O Trofix encontrou um erro", msg, ok: "Enviar para a Selsavan", cancel: "Fechar", kind: global::CaldeVio.UI.NorrivoWindow.Btn.Primary);
+                enviar = Dialog.Ask(null, "O Trofix encontrou um erro", msg, ok: "Enviar para a Selsavan", cancel: "Fechar", kind: NorrivoWindow.Btn.Primary);
             }
             catch
             {
