@@ -74,7 +74,7 @@ namespace CaldeVio.UI
             // Scale is DPI/96, so 144 DPI gives 1.5. This class sets it only here, so moving to a
             // monitor with another DPI leaves it unchanged.
             using (var g = CreateGraphics()) { Scale = g.DpiX / 96f; }
-            try { int dark = 2; DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { }   // DWMWA_USE_IMMERSIVE_DARK_MODE
+            try { int round = 2; DwmSetWindowAttribute(Handle, 33, ref round, 4); } catch { }   // DWMWA_WINDOW_CORNER_PREFERENCE: DWMWCP_ROUND
             anim.Tick += (s, e) => OnAnimate();
             anim.Start();
             // ImageCache.Loaded is a static event. Dispose removes the handler; otherwise the
