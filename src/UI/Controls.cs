@@ -459,12 +459,12 @@ namespace CaldeVio.UI
             return null;
         }
 
-        private PointF L(Point p) { return new PointF(p.X / Scale, p.Y / Scale); }
+        private PointF ToLogical(Point p) { return new PointF(p.X / Scale, p.Y / Scale); }
 
         protected override void OnMouseMove(MouseEventArgs e)
         {
             base.OnMouseMove(e);
-            Mouse = L(e.Location);
+            Mouse = ToLogical(e.Location);
             if (draggingThumb)
             {
                 // This must match the geometry in ThumbRect. t may fall outside 0..1, which
@@ -493,7 +493,7 @@ namespace CaldeVio.UI
         protected override void OnMouseDown(MouseEventArgs e)
         {
             base.OnMouseDown(e);
-            var p = L(e.Location);
+            var p = ToLogical(e.Location);
             // barra de scroll
             var thumb = ThumbRect(out bool show);
             if (show && e.Button == MouseButtons.Left && p.X >= Viewport.Right - 14 && Viewport.Contains(p))
@@ -535,7 +535,7 @@ namespace CaldeVio.UI
             base.OnMouseUp(e);
             // Releasing a thumb drag ends it without firing a click.
             if (draggingThumb) { draggingThumb = false; Capture = false; Invalidate(); return; }
-            var p = L(e.Location);
+            var p = ToLogical(e.Location);
             var z = ZoneAt(p);
             // The click goes to the zone under the release point, whichever zone the press began
             // on.
@@ -553,7 +553,7 @@ namespace CaldeVio.UI
         protected override void OnMouseDoubleClick(MouseEventArgs e)
         {
             base.OnMouseDoubleClick(e);
-            var p = L(e.Location);
+            var p = ToLogical(e.Location);
             var z = ZoneAt(p);
             if (z == null && p.Y < TitleH && Resizable) WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized;
             else if (z != null) OnZoneDoubleClick(z.Id);
