@@ -282,8 +282,7 @@ namespace CaldeVio.UI
         }
         private void PaintScrollbar(Graphics g)
         {
-            RectangleF r; bool show;
-            r = ThumbRect(out show);
+            var r = ThumbRect(out bool show);
             if (!show) return;
             bool hover = draggingThumb || (Mouse.X > Viewport.Right - 14 && Viewport.Contains(Mouse));
             Draw.Fill(g, r, 2.5f, Palette.WithAlpha(Palette.Sub, hover ? 200 : 90));
@@ -434,7 +433,7 @@ namespace CaldeVio.UI
             int th = tb.PreferredHeight;
             // The TextBox is a real child control outside ScaleTransform. Its bounds are therefore
             // converted to device pixels and centred on its preferred height.
-            var bounds = new Rectangle((int)ToPixels(r.X + pad), (int)ToPixels(r.Y + r.Height / 2) - th / 2, (int)ToPixels(r.Width - pad - 10), th);
+            var bounds = new Rectangle(ToPixels(r.X + pad), ToPixels(r.Y + r.Height / 2) - th / 2, ToPixels(r.Width - pad - 10), th);
             // Bounds and Visible are assigned only when they change, which avoids a relayout on
             // every paint.
             if (tb.Bounds != bounds) tb.Bounds = bounds;
