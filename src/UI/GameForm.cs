@@ -161,10 +161,9 @@ namespace CaldeVio.UI
         {
             PaintTitleBar(g, session.Name);
 
-            const bool showFooter = true;
             // The scrolling area starts below the title bar, header and toolbar and stops above
             // the footer.
-            Viewport = new RectangleF(0, TitleH + HeaderH + ToolbarH, LogicalWidth, LogicalHeight - TitleH - HeaderH - ToolbarH - (showFooter ? FooterH : 0));
+            Viewport = new RectangleF(0, TitleH + HeaderH + ToolbarH, LogicalWidth, LogicalHeight - TitleH - HeaderH - ToolbarH - FooterH);
             BeginScroll(g);
             float y = Viewport.Y + 14;
 
@@ -198,7 +197,7 @@ namespace CaldeVio.UI
             // anything that scrolls under them.
             PaintHeader(g);
             PaintToolbar(g);
-            if (showFooter) PaintFooter(g);
+            PaintFooter(g);
         }
 
         private void PaintHeader(Graphics g)
