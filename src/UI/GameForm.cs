@@ -173,7 +173,7 @@ namespace CaldeVio.UI
             {
                 Draw.Spinner(g, LogicalWidth / 2, y + 90, 16, Spin, Palette.Lime);
                 Draw.Center(g, "Buscando suas conquistas na Steam…", Fonts.SansRegular(13), Palette.Sub,
-                    new RectangleF(0, y + 120, LogicalWidth, Pad));
+                    new RectangleF(0, y + 120, LogicalWidth, 20));
                 y += 200;
             }
             else if (session.Error != null)
@@ -267,19 +267,19 @@ namespace CaldeVio.UI
 
             // pílulas de resumo
             float cx = left, cy = px + 38;
-            cx += Draw.Chip(g, got + " desbloqueadas", cx, cy, Palette.Success, Palette.WithAlpha(Palette.Success, 24), Palette.WithAlpha(Palette.Success, 80), Pad, 10.5f) + 8;
-            cx += Draw.Chip(g, free + " dá pra liberar", cx, cy, Palette.Lime, Palette.WithAlpha(Palette.Lime, 22), Palette.WithAlpha(Palette.Lime, 80), Pad, 10.5f) + 8;
+            cx += Draw.Chip(g, got + " desbloqueadas", cx, cy, Palette.Success, Palette.WithAlpha(Palette.Success, 24), Palette.WithAlpha(Palette.Success, 80), 20, 10.5f) + 8;
+            cx += Draw.Chip(g, free + " dá pra liberar", cx, cy, Palette.Lime, Palette.WithAlpha(Palette.Lime, 22), Palette.WithAlpha(Palette.Lime, 80), 20, 10.5f) + 8;
 
             // Travadas mesmo marcando como conquistada — o servidor é quem decide.
             int locked = session.Achievements.Count(a => a.IsProtected && !a.Achieved);
             if (locked > 0)
-                cx += Draw.Chip(g, locked + " protegidas", cx, cy, Palette.Hex("F3B3AC"), Palette.WithAlpha(Palette.Err, 26), Palette.WithAlpha(Palette.Err, 90), Pad, 10.5f) + 8;
+                cx += Draw.Chip(g, locked + " protegidas", cx, cy, Palette.Hex("F3B3AC"), Palette.WithAlpha(Palette.Err, 26), Palette.WithAlpha(Palette.Err, 90), 20, 10.5f) + 8;
 
             // Protected rows are excluded, so a row that is both protected and DLC-gated is
             // counted once, under protected.
             int needsDlc = session.Achievements.Count(a => a.DlcMissing && !a.IsProtected && !a.Achieved);
             if (needsDlc > 0)
-                cx += Draw.Chip(g, needsDlc + " precisam de DLC", cx, cy, Palette.RarRare, Palette.WithAlpha(Palette.RarRare, 24), Palette.WithAlpha(Palette.RarRare, 90), Pad, 10.5f) + 8;
+                cx += Draw.Chip(g, needsDlc + " precisam de DLC", cx, cy, Palette.RarRare, Palette.WithAlpha(Palette.RarRare, 24), Palette.WithAlpha(Palette.RarRare, 90), 20, 10.5f) + 8;
 
             if (!session.PercentagesReady && !session.Loading && total > 0)
                 Draw.Text(g, "raridade indisponível", Fonts.SansRegular(11), Palette.Faint, cx + 4, cy + 4);
@@ -419,7 +419,7 @@ namespace CaldeVio.UI
                 // Tells a game with no achievements apart from a filter or search that matches
                 // none.
                 Draw.Center(g, session.Total == 0 ? "Este jogo não tem conquistas." : "Nenhuma conquista com esse filtro.",
-                    Fonts.SansRegular(13), Palette.Sub, new RectangleF(0, y + 40, LogicalWidth, Pad));
+                    Fonts.SansRegular(13), Palette.Sub, new RectangleF(0, y + 40, LogicalWidth, 20));
                 return y + 100;
             }
 
@@ -616,7 +616,7 @@ namespace CaldeVio.UI
             if (statRows.Count == 0)
             {
                 Draw.Center(g, session.Stats.Count == 0 ? "Este jogo não expõe estatísticas." : "Nenhuma estatística com essa busca.",
-                    Fonts.SansRegular(13), Palette.Sub, new RectangleF(0, y + 40, LogicalWidth, Pad));
+                    Fonts.SansRegular(13), Palette.Sub, new RectangleF(0, y + 40, LogicalWidth, 20));
                 editBox.Visible = false;
                 return y + 100;
             }
@@ -649,14 +649,14 @@ namespace CaldeVio.UI
                 {
                     float lw = Draw.Width(g, "protegida", Fonts.SansBold(10)) + 16;
                     bx -= lw;
-                    Draw.Chip(g, "protegida", bx, r.Y + 16, Palette.Hex("F3B3AC"), Palette.WithAlpha(Palette.Err, 26), Palette.WithAlpha(Palette.Err, 90), Pad, 10);
+                    Draw.Chip(g, "protegida", bx, r.Y + 16, Palette.Hex("F3B3AC"), Palette.WithAlpha(Palette.Err, 26), Palette.WithAlpha(Palette.Err, 90), 20, 10);
                     bx -= 6;
                 }
                 if (s.IsIncrementOnly)
                 {
                     float iw = Draw.Width(g, "só aumenta", Fonts.SansBold(10)) + 16;
                     bx -= iw;
-                    Draw.Chip(g, "só aumenta", bx, r.Y + 16, Palette.ChipText, Palette.ChipBg, Palette.ChipBorder, Pad, 10);
+                    Draw.Chip(g, "só aumenta", bx, r.Y + 16, Palette.ChipText, Palette.ChipBg, Palette.ChipBorder, 20, 10);
                 }
 
                 // valor / caixa de edição
