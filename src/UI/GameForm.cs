@@ -442,13 +442,13 @@ namespace CaldeVio.UI
         {
             string id = "ach:" + a.Def.Id;
 
-            bool gateless = a.DlcMissing && !a.IsProtected;   // precisa de DLC, não do servidor
+            bool needsDlc = a.DlcMissing && !a.IsProtected;   // precisa de DLC, não do servidor
             bool blocked = a.Blocked;                          // não pode ser liberado em hipótese alguma
 
             // Protection takes precedence over the DLC tooltip, matching the order of the checks
             // in OnZoneClick.
             Hit(r, id, a.IsProtected ? "Protegida: só o servidor do jogo pode alterar"
-                      : gateless ? "Requer a DLC \"" + a.Def.DlcName + "\", que não está na sua conta" : null);
+                      : needsDlc ? "Requer a DLC \"" + a.Def.DlcName + "\", que não está na sua conta" : null);
 
             bool hover = IsHover(id);
             bool want = a.Target;
@@ -467,8 +467,8 @@ namespace CaldeVio.UI
                     // Intersecting with the card's rounded path makes the 3-unit stripe follow the
                     // left corners.
                     g.SetClip(path, CombineMode.Intersect);
-                    using (var lef = new SolidBrush(Palette.Amber))
-                        g.FillRectangle(lef, r.X, r.Y, 3, r.Height);
+                    using (var stripe = new SolidBrush(Palette.Amber))
+                        g.FillRectangle(stripe, r.X, r.Y, 3, r.Height);
                     g.Clip = keep;
                 }
             }
@@ -501,7 +501,7 @@ namespace CaldeVio.UI
             {
                 // cadeado com o motivo: dono da trava vs. DLC que o jogador não tem
                 var lockR = new RectangleF(ico.Right - 18, ico.Bottom - 18, 22, 22);
-                if (gateless)
+                if (needsDlc)
                 {
                     Draw.Card(g, lockR, 11, Palette.Hex("14202E"), Palette.WithAlpha(Palette.RarRare, 170));
                     Draw.Lock(g, lockR.X + 5, lockR.Y + 5, 12, Palette.RarRare);
@@ -549,7 +549,7 @@ namespace CaldeVio.UI
                 meta = want ? "será desbloqueada" : "será bloqueada";
                 metaColor = Palette.AmberHi;
             }
-            else if (gateless && !a.Achieved)
+            else if (needsDlc && !a.Achieved)
             {
                 meta = "requer DLC: " + a.Def.DlcName;
                 metaColor = Palette.RarRare;
