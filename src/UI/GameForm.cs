@@ -890,9 +890,7 @@ namespace CaldeVio.UI
             if (!Dialog.Ask(this, "Salvar na Steam?", string.Join("\n", what), "Salvar", "Cancelar", Btn.Primary))
                 return;
 
-            string err;
-            int u, st;
-            err = session.Store(out u, out st);
+            string err = session.Store(out int u, out int st);
 
             if (err != null)
             {
