@@ -97,9 +97,9 @@ namespace CaldeVio.UI
 
             foreach (var ln in message.Split('\n'))
             {
-                int L = LineCount(g, ln, Fonts.SansRegular(12.5f), 392);
-                Draw.Wrap(g, ln, Fonts.SansRegular(12.5f), Palette.ToastText, 24, y, 392, L, 19);
-                y += L * 19 + 4;
+                int lineCount = LineCount(g, ln, Fonts.SansRegular(12.5f), 392);
+                Draw.Wrap(g, ln, Fonts.SansRegular(12.5f), Palette.ToastText, 24, y, 392, lineCount, 19);
+                y += lineCount * 19 + 4;
             }
             y += 14;
 
