@@ -311,7 +311,7 @@ namespace CaldeVio.UI
             float x = 44;
             foreach (char ch in "TROFIX") { Draw.Text(g, ch.ToString(), tb, Palette.TextStrong, x, 15); x += Draw.Width(g, ch.ToString(), tb) + 2.5f; }
             x += 8;
-            Draw.Chip(g, Subtitle, x, 11, Palette.LimeInk, Palette.Lime, Palette.Lime, 20, 9.5f);
+            Draw.Chip(g, Subtitle, x, 11, Palette.AccentInk, Palette.Accent, Palette.Accent, 20, 9.5f);
             if (!string.IsNullOrEmpty(context))
             {
                 float cx = x + Draw.Width(g, Subtitle, Fonts.SansBold(9.5f)) + 28;
@@ -359,8 +359,8 @@ namespace CaldeVio.UI
             Color fill, border, fg;
             switch (kind)
             {
-                case Btn.Primary: fill = hover ? Palette.LimeHi : Palette.Lime; border = fill; fg = Palette.LimeInk; break;
-                case Btn.Amber: fill = hover ? Palette.AmberHi : Palette.Amber; border = fill; fg = Palette.LimeInk; break;
+                case Btn.Primary: fill = hover ? Palette.AccentHi : Palette.Accent; border = fill; fg = Palette.AccentInk; break;
+                case Btn.Amber: fill = hover ? Palette.AmberHi : Palette.Amber; border = fill; fg = Palette.AccentInk; break;
                 case Btn.Danger: fill = hover ? Palette.WithAlpha(Palette.Err, 60) : Palette.WithAlpha(Palette.Err, 26); border = Palette.WithAlpha(Palette.Err, 120); fg = Palette.Hex("F3B3AC"); break;
                 case Btn.Ghost: fill = hover ? Palette.Div : Palette.WithAlpha(Palette.Div, 0); border = hover ? Palette.ChipBorder : Palette.WithAlpha(Palette.Div, 0); fg = hover ? Palette.Text : Palette.ChipText; break;
                 default: fill = hover ? Palette.Div : Palette.ChipBg; border = hover ? Palette.ToastBorder : Palette.ChipBorder; fg = Palette.Text; break;
@@ -426,9 +426,9 @@ namespace CaldeVio.UI
         protected void InputBox(Graphics g, TextBox tb, RectangleF r, string placeholder, bool searchIcon)
         {
             bool focus = tb.Focused;
-            Draw.Card(g, r, 8, Palette.InputBg, focus ? Palette.WithAlpha(Palette.Lime, 160) : Palette.ChipBorder);
+            Draw.Card(g, r, 8, Palette.InputBg, focus ? Palette.WithAlpha(Palette.Accent, 160) : Palette.ChipBorder);
             float pad = 10;
-            if (searchIcon) { Draw.Search(g, r.X + 11, r.Y + r.Height / 2 - 6, 13, focus ? Palette.Lime : Palette.Muted); pad = 32; }
+            if (searchIcon) { Draw.Search(g, r.X + 11, r.Y + r.Height / 2 - 6, 13, focus ? Palette.Accent : Palette.Muted); pad = 32; }
             // el TextBox solo se muestra con foco o texto; si no, se pinta el placeholder
             int th = tb.PreferredHeight;
             // The TextBox is a real child control outside ScaleTransform. Its bounds are therefore

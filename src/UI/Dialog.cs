@@ -90,7 +90,7 @@ namespace CaldeVio.UI
             float y = 64;
 
             // Faixa de destaque na cor do botão principal.
-            var accent = okKind == Btn.Danger ? Palette.Err : okKind == Btn.Amber ? Palette.Amber : Palette.Lime;
+            var accent = okKind == Btn.Danger ? Palette.Err : okKind == Btn.Amber ? Palette.Amber : Palette.Accent;
             Draw.Fill(g, new RectangleF(0, y - 2, 3, 26), 0, accent);
             Draw.Text(g, title, Fonts.SansBold(15), Palette.TextStrong, 24, y);
             y += 34;
@@ -110,7 +110,7 @@ namespace CaldeVio.UI
                 // clicking the label also toggles it.
                 Hit(new RectangleF(24, y - 4, 392, 26), "check");
                 Draw.Card(g, box, 5, Checked ? Palette.Amber : Palette.InputBg, Checked ? Palette.Amber : Palette.ChipBorder);
-                if (Checked) Draw.Check(g, box.X + 1, box.Y + 1, 16, Palette.LimeInk, 2);
+                if (Checked) Draw.Check(g, box.X + 1, box.Y + 1, 16, Palette.AccentInk, 2);
                 Draw.Text(g, check, Fonts.SansRegular(12.5f), Palette.Text, 52, y + 2);
                 y += 34;
             }

@@ -171,7 +171,7 @@ namespace CaldeVio.UI
             // achievements already present keeps showing them.
             if (session.Loading && session.Achievements.Count == 0)
             {
-                Draw.Spinner(g, LogicalWidth / 2, y + 90, 16, Spin, Palette.Lime);
+                Draw.Spinner(g, LogicalWidth / 2, y + 90, 16, Spin, Palette.Accent);
                 Draw.Center(g, "Buscando suas conquistas na Steam…", Fonts.SansRegular(13), Palette.Sub,
                     new RectangleF(0, y + 120, LogicalWidth, 20));
                 y += 200;
@@ -247,12 +247,12 @@ namespace CaldeVio.UI
             Draw.Text(g, got + " de " + total + " conquistas", Fonts.SansBold(12.5f), Palette.Text, left, px - 2);
             string pct = Pct(frac);
             float pw2 = Draw.Width(g, pct, Fonts.SansBold(12.5f));
-            Draw.Text(g, pct, Fonts.SansBold(12.5f), frac >= 1 ? Palette.AmberHi : Palette.Lime, right - pw2, px - 2);
+            Draw.Text(g, pct, Fonts.SansBold(12.5f), frac >= 1 ? Palette.AmberHi : Palette.Accent, right - pw2, px - 2);
 
             var bar = new RectangleF(left, px + 20, pw, 8);
             Draw.Fill(g, bar, 4, Palette.TrackOff);
             if (frac > 0)
-                Draw.Fill(g, new RectangleF(left, bar.Y, Math.Max(8, pw * frac), 8), 4, frac >= 1 ? Palette.AmberHi : Palette.Lime);
+                Draw.Fill(g, new RectangleF(left, bar.Y, Math.Max(8, pw * frac), 8), 4, frac >= 1 ? Palette.AmberHi : Palette.Accent);
 
             // marcas já mexidas nesta sessão
             int dirty = session.Achievements.Count(a => a.Dirty && a.Target);
@@ -268,7 +268,7 @@ namespace CaldeVio.UI
             // pílulas de resumo
             float cx = left, cy = px + 38;
             cx += Draw.Chip(g, got + " desbloqueadas", cx, cy, Palette.Success, Palette.WithAlpha(Palette.Success, 24), Palette.WithAlpha(Palette.Success, 80), 20, 10.5f) + 8;
-            cx += Draw.Chip(g, free + " dá pra liberar", cx, cy, Palette.Lime, Palette.WithAlpha(Palette.Lime, 22), Palette.WithAlpha(Palette.Lime, 80), 20, 10.5f) + 8;
+            cx += Draw.Chip(g, free + " dá pra liberar", cx, cy, Palette.Accent, Palette.WithAlpha(Palette.Accent, 22), Palette.WithAlpha(Palette.Accent, 80), 20, 10.5f) + 8;
 
             // Travadas mesmo marcando como conquistada — o servidor é quem decide.
             int locked = session.Achievements.Count(a => a.IsProtected && !a.Achieved);
@@ -517,7 +517,7 @@ namespace CaldeVio.UI
             var tog = new RectangleF(r.Right - 16 - 42, r.Y + 25, 42, 24);
             // The toggle shows Target, the state that applies on save, not the current Achieved
             // value. Blocked rows draw it disabled.
-            Draw.Toggle(g, tog, want, blocked, a.Dirty ? Palette.Amber : Palette.Lime);
+            Draw.Toggle(g, tog, want, blocked, a.Dirty ? Palette.Amber : Palette.Accent);
 
             // raridade e data ficam à esquerda do interruptor, antes do nome —
             // assim o título nunca briga com eles e tem todo o resto da largura
@@ -666,7 +666,7 @@ namespace CaldeVio.UI
                 if (!locked) Hit(box, sid, "Clique para editar");
 
                 bool hover = IsHover(sid);
-                Draw.Card(g, box, 7, Palette.InputBg, editing == s ? Palette.Lime : (hover ? Palette.ToastBorder : Palette.ChipBorder));
+                Draw.Card(g, box, 7, Palette.InputBg, editing == s ? Palette.Accent : (hover ? Palette.ToastBorder : Palette.ChipBorder));
 
                 if (editing == s)
                 {
@@ -840,7 +840,7 @@ namespace CaldeVio.UI
                     session.MarkAllUnlockable(true);
                     // Switches to the achievements tab so the newly marked rows are visible.
                     if (tab != "ach") tab = "ach";
-                    Say(made + " conquistas marcadas. Clique em “Salvar na Steam” para gravar.", Palette.Lime, 3600);
+                    Say(made + " conquistas marcadas. Clique em “Salvar na Steam” para gravar.", Palette.Accent, 3600);
                     break;
 
                 case "lock-all":

@@ -216,11 +216,11 @@ namespace CaldeVio.UI
             if (tr.Right < W - 210)
             {
                 Hit(tr, "extras");
-                Draw.Card(g, tr, 8, showExtras ? Palette.WithAlpha(Palette.Lime, 30) : Palette.InputBg,
-                    showExtras ? Palette.WithAlpha(Palette.Lime, 140) : (IsHover("extras") ? Palette.ToastBorder : Palette.ChipBorder));
+                Draw.Card(g, tr, 8, showExtras ? Palette.WithAlpha(Palette.Accent, 30) : Palette.InputBg,
+                    showExtras ? Palette.WithAlpha(Palette.Accent, 140) : (IsHover("extras") ? Palette.ToastBorder : Palette.ChipBorder));
                 RectangleF sq = new RectangleF(tr.X + 9, tr.Y + 7, 14, 14);
-                Draw.Card(g, sq, 4, showExtras ? Palette.Lime : Palette.WinBg, showExtras ? Palette.Lime : Palette.ChipBorder);
-                if (showExtras) Draw.Check(g, sq.X, sq.Y, 14, Palette.LimeInk, 1.8f);
+                Draw.Card(g, sq, 4, showExtras ? Palette.Accent : Palette.WinBg, showExtras ? Palette.Accent : Palette.ChipBorder);
+                if (showExtras) Draw.Check(g, sq.X, sq.Y, 14, Palette.AccentInk, 1.8f);
                 Draw.Text(g, extLabel, Fonts.SansBold(11.5f), showExtras ? Palette.Text : Palette.ChipText, tr.X + 30, tr.Y + 8);
             }
 
@@ -232,7 +232,7 @@ namespace CaldeVio.UI
         private void PaintLoading(Graphics g, float y)
         {
             float cx = LogicalWidth / 2f;
-            Draw.Spinner(g, cx, y + 110, 18, Spin, Palette.Lime);
+            Draw.Spinner(g, cx, y + 110, 18, Spin, Palette.Accent);
             var sub = new RectangleF(0, y + 145, LogicalWidth, 20);
             Draw.Center(g, status, Fonts.SansRegular(13f), Palette.Sub, sub);
         }
@@ -272,7 +272,7 @@ namespace CaldeVio.UI
             float sweep = 360f * stats.Percent;
             if (sweep > 0)
             {
-                using (var arc = new Pen(stats.Percent >= 1 ? Palette.AmberHi : Palette.Lime, 11)
+                using (var arc = new Pen(stats.Percent >= 1 ? Palette.AmberHi : Palette.Accent, 11)
                        { StartCap = LineCap.Round, EndCap = LineCap.Round })
                     g.DrawArc(arc, ring, -90, Math.Max(2, sweep));
             }
@@ -291,7 +291,7 @@ namespace CaldeVio.UI
                 (N(stats.Total),          "conquistas no total",       Palette.TextStrong),
                 (N(stats.Unlocked),       "desbloqueadas",             Palette.Success),
                 (N(stats.Locked),         "bloqueadas",                Palette.Sub),
-                (N(stats.Unlockable),     "dá pra liberar agora",      Palette.Lime),
+                (N(stats.Unlockable),     "dá pra liberar agora",      Palette.Accent),
                 (N(stats.Protected + stats.DlcLocked), stats.DlcLocked > 0 ? "protegidas ou de DLC que você não tem" : "protegidas (só no jogo)", Palette.Err),
                 (N(stats.Perfect),        "jogos 100% completos",      Palette.AmberHi),
             };
@@ -319,7 +319,7 @@ namespace CaldeVio.UI
                 // is not required here.
                 var byCount = games.Where(gm => gm.Type == "normal" && gm.Progress != null)
                     .OrderByDescending(gm => gm.Progress.Total).Take(3).ToList();
-                MiniList(g, "QUASE LÁ", byPct, rightX, y + 50, miniW, gm => Pct(gm.Progress.Percent), Palette.Lime);
+                MiniList(g, "QUASE LÁ", byPct, rightX, y + 50, miniW, gm => Pct(gm.Progress.Percent), Palette.Accent);
                 MiniList(g, "MAIS CONQUISTAS", byCount, rightX, y + 128, miniW, gm => N(gm.Progress.Total), Palette.AmberHi);
             }
             return y + h;
@@ -404,7 +404,7 @@ namespace CaldeVio.UI
             // A card counts as complete only when the data is the user's own.
             bool complete = p != null && p.HasUserData && p.Complete;
 
-            Color bd = hover ? Palette.WithAlpha(Palette.Lime, 200) : (complete ? Palette.WithAlpha(Palette.Amber, 110) : Palette.Div);
+            Color bd = hover ? Palette.WithAlpha(Palette.Accent, 200) : (complete ? Palette.WithAlpha(Palette.Amber, 110) : Palette.Div);
             Draw.Card(g, r, 10, hover ? Palette.CardHover : Palette.CardBg, bd);
 
             // Cover (small_capsule: 460x215). Loaded once, kept in a shared cache; while it
@@ -440,8 +440,8 @@ namespace CaldeVio.UI
             if (hover)
             {
                 var ob = new RectangleF(img.X + img.Width / 2 - 46, img.Y + img.Height / 2 - 15, 92, 30);
-                Draw.Card(g, ob, 15, Palette.Lime, Palette.Lime);
-                Draw.Center(g, "Abrir", Fonts.SansBold(12), Palette.LimeInk, ob);
+                Draw.Card(g, ob, 15, Palette.Accent, Palette.Accent);
+                Draw.Center(g, "Abrir", Fonts.SansBold(12), Palette.AccentInk, ob);
             }
 
             // Caption: name + share + bar
@@ -460,16 +460,16 @@ namespace CaldeVio.UI
                 // visible as a rounded cap.
                 if (p.Unlocked > 0)
                     Draw.Fill(g, new RectangleF(track.X, track.Y, Math.Max(5, track.Width * p.Percent), 5), 2.5f,
-                              complete ? Palette.AmberHi : Palette.Lime);
+                              complete ? Palette.AmberHi : Palette.Accent);
                 string left = p.Unlocked + " / " + p.Total;
                 Draw.Text(g, left, Fonts.SansBold(11), Palette.Text, tx, py + 14);
                 float x2 = tx + Draw.Width(g, left, Fonts.SansBold(11)) + 8;
                 Draw.Text(g, Pct(p.Percent), Fonts.SansRegular(11), Palette.Muted, x2, py + 14);
 
                 // Status hint, right-aligned like the badges on a Steam card
-                string hint = null; Color tone = Palette.Lime;
+                string hint = null; Color tone = Palette.Accent;
                 // Only one chip is shown, by priority: unlockable first, then protected, then DLC.
-                if (!complete && p.Unlockable > 0) { hint = "+" + p.Unlockable + " liberáveis"; tone = Palette.Lime; }
+                if (!complete && p.Unlockable > 0) { hint = "+" + p.Unlockable + " liberáveis"; tone = Palette.Accent; }
                 else if (p.ProtectedLocked > 0) { hint = p.ProtectedLocked + " protegidas"; tone = Palette.Err; }
                 else if (p.DlcLocked > 0) { hint = p.DlcLocked + " de DLC"; tone = Palette.RarRare; }
                 if (hint != null)
@@ -503,7 +503,7 @@ namespace CaldeVio.UI
                    : state.Cancelled ? "Sincronização interrompida" : "Sincronização concluída")
                 : (state.Running ? "Desbloqueando conquistas"
                    : state.Cancelled ? "Desbloqueio interrompido" : "Desbloqueio concluído");
-            Color accent = state.Sync ? Palette.Lime : Palette.Amber;
+            Color accent = state.Sync ? Palette.Accent : Palette.Amber;
             Draw.Fill(g, new RectangleF(box.X, box.Y + 22, 3, 26), 0, accent);
             Draw.Text(g, h1, Fonts.SansBold(16), Palette.TextStrong, box.X + 24, box.Y + 24);
 
@@ -521,7 +521,7 @@ namespace CaldeVio.UI
             }
             else
             {
-                Draw.Trophy(g, box.X + 24, y + 12, 36, state.Cancelled ? Palette.Sub : (state.Sync ? Palette.Lime : Palette.AmberHi));
+                Draw.Trophy(g, box.X + 24, y + 12, 36, state.Cancelled ? Palette.Sub : (state.Sync ? Palette.Accent : Palette.AmberHi));
                 Draw.Text(g, state.Sync ? state.GamesChanged + " jogos sincronizados" : state.Unlocked + " conquistas liberadas",
                           Fonts.SansBold(15), Palette.TextStrong, box.X + 74, y + 12);
                 Draw.Text(g, state.Sync ? state.Unlocked + " conquistas encontradas" : "em " + state.GamesChanged + " jogos",
@@ -713,7 +713,7 @@ namespace CaldeVio.UI
             try
             {
                 Worker.OpenGame(gm.Id);
-                Say("Abrindo " + gm.Name + "…", Palette.Lime, 2800);
+                Say("Abrindo " + gm.Name + "…", Palette.Accent, 2800);
             }
             catch (Exception ex) { Dialog.Show(this, "Não consegui abrir", ex.Message, true); }
         }

@@ -31,12 +31,12 @@ namespace CaldeVio.UI
         public static readonly Color AmberHi = Hex("E9A447");
         public static readonly Color AmberLabel = Hex("F2D7A8");
         /// <summary>
-        /// The accent for primary buttons, the subtitle chip and the focused input border. LimeInk
-        /// is the text drawn on it.
+        /// The accent for primary buttons, the subtitle chip and the focused input border.
+        /// AccentInk is the text drawn on it.
         /// </summary>
-        public static readonly Color Lime = Hex("FF7AC4");
-        public static readonly Color LimeHi = Hex("FF9AD3");
-        public static readonly Color LimeInk = Hex("2A0B1D");
+        public static readonly Color Accent = Hex("FF7AC4");
+        public static readonly Color AccentHi = Hex("FF9AD3");
+        public static readonly Color AccentInk = Hex("2A0B1D");
         public static readonly Color Text = Hex("E8E9EC");
         public static readonly Color TextStrong = Hex("F2F4F0");
         public static readonly Color Sub = Hex("8B9099");

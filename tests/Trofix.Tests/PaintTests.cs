@@ -27,7 +27,7 @@ namespace CaldeVio.Tests
                 Reload(session);
                 session.Achievements[1].Target = true;
                 form.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
-                Assert.Equal(Palette.Lime.ToArgb(), bmp.GetPixel(15, 15).ToArgb());
+                Assert.Equal(Palette.Accent.ToArgb(), bmp.GetPixel(15, 15).ToArgb());
             }
         }
     }
